@@ -59,9 +59,9 @@ namespace PackageRuntimeTool
             webview2x86 = 1 << 28,
             webview2x64 = 1 << 29,
             dotnet9x64 = 1 << 30,
-            dotnet9x86 = 1 << 31,
-            dotnet10x64 = 1 << 32,
-            dotnet10x86 = 1 << 33,
+            dotnet9x86 = 1L << 31,
+            dotnet10x64 = 1L << 32,
+            dotnet10x86 = 1L << 33,
             all = -1
         }
 
@@ -88,7 +88,9 @@ namespace PackageRuntimeTool
             RuntimeId.webview2x86 |
             RuntimeId.webview2x64 |
             RuntimeId.dotnet9x64 |
-            RuntimeId.dotnet9x86
+            RuntimeId.dotnet9x86 |
+            RuntimeId.dotnet10x64 |
+            RuntimeId.dotnet10x86
         ;
 
         [DllImport("user32.dll")]
@@ -394,7 +396,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x86 | RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else if (ShouldInstall(selections, RuntimeId.dotnetcore5x86) ||
@@ -409,7 +411,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x86 | RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
@@ -428,7 +430,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet5x86 | RuntimeId.dotnet5x64 | RuntimeId.dotnet6x86 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else if (ShouldInstall(selections, RuntimeId.dotnet6x86))
@@ -443,7 +445,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
@@ -462,7 +464,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet5x86 | RuntimeId.dotnet5x64 | RuntimeId.dotnet6x86 |
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x86 | RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else if (ShouldInstall(selections, RuntimeId.dotnet7x86))
@@ -476,7 +478,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet5x86 | RuntimeId.dotnet5x64 | RuntimeId.dotnet6x86 |
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
@@ -495,7 +497,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else if (ShouldInstall(selections, RuntimeId.dotnet8x86))
@@ -510,7 +512,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
@@ -530,7 +532,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else if (ShouldInstall(selections, RuntimeId.dotnet9x86))
@@ -545,16 +547,16 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
                             }
                             else if (_version.Major == 10)
                             {
-                                if (ShouldInstall(selections, RuntimeId.vs2005x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet10x64))
                                 {
-                                    selections &= (RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
+                                    selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
                                                     RuntimeId.vs2012x64 | RuntimeId.vs2012x86 | RuntimeId.vs2013x64 |
                                                     RuntimeId.vs2013x86 | RuntimeId.vs20152019x64 | RuntimeId.vs20152019x86 |
@@ -564,12 +566,12 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.vs2005x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet10x86))
                                 {
-                                    selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2008x64 |
+                                    selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
                                                     RuntimeId.vs2012x64 | RuntimeId.vs2012x86 | RuntimeId.vs2013x64 |
                                                     RuntimeId.vs2013x86 | RuntimeId.vs20152019x64 | RuntimeId.vs20152019x86 |
@@ -579,7 +581,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.dotnet6x64 | RuntimeId.vs20172026x64 |
                                                     RuntimeId.vs20172026x86 | RuntimeId.dotnet7x64 | RuntimeId.dotnet7x86 |
                                                     RuntimeId.dotnet8x64 | RuntimeId.dotnet8x86 | RuntimeId.webview2x86 |
-                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86);
+                                                    RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
                                 else install = false;
