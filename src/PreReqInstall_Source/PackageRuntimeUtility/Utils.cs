@@ -516,6 +516,7 @@ namespace PackageRuntimeTool
                                 break;
                             case "2017":
                             case "2015-2019":
+                            case "2017-2026":
                                 subVersion = "14.0";
                                 break;
                             default:
