@@ -51,10 +51,6 @@ namespace Utilities
                 case "HKEY_LOCAL_MACHINE":
                     hive = RegistryHive.LocalMachine;
                     break;
-                case "HKCU":
-                case "HKEY_CURRENT_USER":
-                    hive = RegistryHive.CurrentUser;
-                    break;
                 default:
                     throw new ArgumentException("Unknown registry hive '" + hiveName + "' in key " + key);
             }
