@@ -138,10 +138,12 @@ namespace PackageRuntimeTool.Tests
         public void Install_WithAList_StartsOnlyTheListedRuntimes()
         {
             Run("-h");
-            // Mono lists a folder in no set order: one .NET 8 installer, so that the one that runs is known
+            // Only the x64 .NET 8 installer: an x86 selection must not take it for the x86 one
             Keep("net", "8.0.11-win-x64");
             Assert.Equal(0, Run("-i \"vs20172026x64, dotnet8x64\""));
             Assert.Equal(new[] { "windowsdesktop-runtime-8.0.11-win-x64.exe /q /norestart", "vcredist2017-2026_x64_14.44.35211.exe /quiet /norestart" }, Started);
+            Assert.Equal(0, Run("-i dotnet8x86"));
+            Assert.Empty(Started);
         }
 
         [Fact]

@@ -384,8 +384,8 @@ Installs Microsoft runtimes.
                             bool install = true;
                             if (_version.Major == 5)
                             {
-                                if (ShouldInstall(selections, RuntimeId.dotnetcore5x64) ||
-                                    ShouldInstall(selections, RuntimeId.dotnet5x64))
+                                if ((ShouldInstall(selections, RuntimeId.dotnetcore5x64) ||
+                                    ShouldInstall(selections, RuntimeId.dotnet5x64)) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -399,8 +399,8 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnetcore5x86) ||
-                                         ShouldInstall(selections, RuntimeId.dotnet5x86))
+                                else if ((ShouldInstall(selections, RuntimeId.dotnetcore5x86) ||
+                                         ShouldInstall(selections, RuntimeId.dotnet5x86)) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -419,7 +419,7 @@ Installs Microsoft runtimes.
                             else if (_version.Major == 6)
                             {
 
-                                if (ShouldInstall(selections, RuntimeId.dotnet6x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet6x64) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -433,7 +433,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnet6x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet6x86) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -453,7 +453,7 @@ Installs Microsoft runtimes.
                             else if (_version.Major == 7)
                             {
 
-                                if (ShouldInstall(selections, RuntimeId.dotnet7x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet7x64) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -467,7 +467,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnet7x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet7x86) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -485,7 +485,7 @@ Installs Microsoft runtimes.
                             }
                             else if (_version.Major == 8)
                             {
-                                if (ShouldInstall(selections, RuntimeId.dotnet8x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet8x64) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -500,7 +500,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnet8x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet8x86) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -520,7 +520,7 @@ Installs Microsoft runtimes.
 
                             else if (_version.Major == 9)
                             {
-                                if (ShouldInstall(selections, RuntimeId.dotnet9x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet9x64) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -535,7 +535,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x64 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnet9x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet9x86) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -554,7 +554,7 @@ Installs Microsoft runtimes.
                             }
                             else if (_version.Major == 10)
                             {
-                                if (ShouldInstall(selections, RuntimeId.dotnet10x64))
+                                if (ShouldInstall(selections, RuntimeId.dotnet10x64) && file.Contains("x64"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -569,7 +569,7 @@ Installs Microsoft runtimes.
                                                     RuntimeId.webview2x64 | RuntimeId.dotnet9x64 | RuntimeId.dotnet9x86 | RuntimeId.dotnet10x86);
                                     versions = Utils.GetRegistrySubKeyNames(@"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App", true, RegistryHive.LocalMachine);
                                 }
-                                else if (ShouldInstall(selections, RuntimeId.dotnet10x86))
+                                else if (ShouldInstall(selections, RuntimeId.dotnet10x86) && file.Contains("x86"))
                                 {
                                     selections &= (RuntimeId.vs2005x64 | RuntimeId.vs2005x86 | RuntimeId.vs2008x64 |
                                                     RuntimeId.vs2008x86 | RuntimeId.vs2010x64 | RuntimeId.vs2010x86 |
@@ -937,7 +937,7 @@ Installs Microsoft runtimes.
                                 }
                             }
                         }
-                        else if (ShouldInstall(selections, RuntimeId.jsharpx86))
+                        else if (ShouldInstall(selections, RuntimeId.jsharpx86) && !file.Contains("64"))
                         {
                             if (!file.Contains("64") && File.Exists(@"C:\Windows\Microsoft.NET\Framework\VJSharp\vjshost.dll"))
                             {
