@@ -939,7 +939,7 @@ Installs Microsoft runtimes.
                         }
                         else if (ShouldInstall(selections, RuntimeId.jsharpx86) && !file.Contains("64"))
                         {
-                            if (!file.Contains("64") && File.Exists(@"C:\Windows\Microsoft.NET\Framework\VJSharp\vjshost.dll"))
+                            if (File.Exists(@"C:\Windows\Microsoft.NET\Framework\VJSharp\vjshost.dll"))
                             {
                                 log.WriteInfo(runtime + " (x86) is already installed.");
                                 continue;
