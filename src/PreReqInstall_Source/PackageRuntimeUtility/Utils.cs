@@ -404,19 +404,19 @@ namespace PackageRuntimeTool
             //Visual C++ redistributable
             foreach (var file in cppFiles)
             {
-                var year = "";
+                var version = "";
                 var arch = "";
-                string minRequired = null;
+                string year = null;
                 
                 var cppMatch = cppFileExpr.Match(file);
                 if (cppMatch.Success)
                 {
-                    minRequired = cppMatch.Groups[2].Value;
+                    year = cppMatch.Groups[2].Value;
                     arch = cppMatch.Groups[3].Value;
-                    year = cppMatch.Groups[4].Value;
+                    version = cppMatch.Groups[4].Value;
                 }
                 
-                if (string.IsNullOrEmpty(minRequired))
+                if (string.IsNullOrEmpty(year))
                 {
                     continue;
                 }
@@ -434,33 +434,33 @@ namespace PackageRuntimeTool
                     }
                 }
 
-                switch (minRequired)
+                switch (year)
                 {
                     case "2005":
                         if (IsInstalled("1", $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\8.0\RED\1033", "install"))
                         {
                             if (debug)
-                                Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) is already installed.");
+                                Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) is already installed.");
                         }
                         else
                         {
                             if (debug)
-                                Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) is not installed.");
+                                Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) is not installed.");
                             needsInstall = true; //We need to install, overriding a previous check from another file.
                             if (!debug)
                                 return true;
                         }
                         break;
                     case "2008":
-                        if (IsInstalled(year.Substring(4), $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\9.0\RED\1033", "version"))
+                        if (IsInstalled(version.Substring(4), $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\9.0\RED\1033", "version"))
                         {
                             if (debug)
-                                Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} or newer is already installed.");
+                                Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} or newer is already installed.");
                         }
                         else
                         {
                             if (debug)
-                                Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} is not installed.");
+                                Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} is not installed.");
                             needsInstall = true; //We need to install, overriding a previous check from another file.
                             if (!debug)
                                 return true;
@@ -469,15 +469,15 @@ namespace PackageRuntimeTool
                     case "2010":
                         if (arch == "x64")
                         {
-                            if (IsInstalled(year, @"SOFTWARE\WOW6432Node\Microsoft\DevDiv\vc\Servicing\10.0\RED\amd64\1033", "version"))
+                            if (IsInstalled(version, @"SOFTWARE\WOW6432Node\Microsoft\DevDiv\vc\Servicing\10.0\RED\amd64\1033", "version"))
                             {
                                 if (debug)
-                                    Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} or newer is already installed.");
+                                    Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} or newer is already installed.");
                             }
                             else
                             {
                                 if (debug)
-                                    Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} is not installed.");
+                                    Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} is not installed.");
                                 needsInstall = true; //We need to install, overriding a previous check from another file.
                                 if (!debug)
                                     return true;
@@ -485,15 +485,15 @@ namespace PackageRuntimeTool
                         }
                         else
                         {
-                            if (IsInstalled(year, $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\10.0\RED\x86\1033", "version"))
+                            if (IsInstalled(version, $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\10.0\RED\x86\1033", "version"))
                             {
                                 if (debug)
-                                    Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} or newer is already installed.");
+                                    Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} or newer is already installed.");
                             }
                             else
                             {
                                 if (debug)
-                                    Console.Out.WriteLine($"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} is not installed.");
+                                    Console.Out.WriteLine($"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} is not installed.");
                                 needsInstall = true; //We need to install, overriding a previous check from another file.
                                 if (!debug)
                                     return true;
@@ -506,7 +506,7 @@ namespace PackageRuntimeTool
                     case "2017":
                     default:
                         string subVersion;
-                        switch (minRequired)
+                        switch (year)
                         {
                             case "2012":
                                 subVersion = "11.0";
@@ -524,19 +524,19 @@ namespace PackageRuntimeTool
                                 break;
                         }
 
-                        if (IsInstalled(year,
+                        if (IsInstalled(version,
                             $@"SOFTWARE\{baseRegFolder}Microsoft\DevDiv\vc\Servicing\{subVersion}\RuntimeMinimum",
                             "version"))
                         {
                             if (debug)
                                 Console.Out.WriteLine(
-                                    $"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} or newer is already installed.");
+                                    $"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} or newer is already installed.");
                         }
                         else
                         {
                             if (debug)
                                 Console.Out.WriteLine(
-                                    $"Microsoft Visual C++ {minRequired} Redistributable ({arch}) - {year} is not installed.");
+                                    $"Microsoft Visual C++ {year} Redistributable ({arch}) - {version} is not installed.");
                             needsInstall = true; //We need to install, overriding a previous check from another file.
                             if (!debug)
                                 return true;

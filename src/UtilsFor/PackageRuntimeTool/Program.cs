@@ -649,18 +649,18 @@ Installs Microsoft runtimes.
                     Regex cppRegex = new Regex(@"(vcredist)(\d{4}\-\d{4}|\d{4})_(\w*)_(.+?)(\.[^.]*$|$)");
                     foreach (string file in files)
                     {
-                        string name = "";
+                        string version = "";
                         string arch = "";
-                        string version = null;
+                        string year = null;
                         Match cppmatch = cppRegex.Match(file);
                         if (cppmatch.Success)
                         {
-                            version = cppmatch.Groups[2].Value;
+                            year = cppmatch.Groups[2].Value;
                             arch = cppmatch.Groups[3].Value;
-                            name = cppmatch.Groups[4].Value;                            
+                            version = cppmatch.Groups[4].Value;                            
                         }
 
-                        if (!string.IsNullOrEmpty(version))
+                        if (!string.IsNullOrEmpty(year))
                         {
                             string wow6432Node;
 
@@ -680,7 +680,7 @@ Installs Microsoft runtimes.
                             string versionParams = "";
 
                             string vcVersion = null;
-                            switch (version)
+                            switch (year)
                             {
                                 case "2005":
                                     switch (arch)
@@ -695,7 +695,7 @@ Installs Microsoft runtimes.
 
                                     if (Utils.IsInstalled("1", @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\8.0\RED\1033", "install", true, RegistryHive.LocalMachine))
                                     {
-                                        log.WriteInfo("Microsoft Visual C++ " + version + " Redistributable (" + arch + ") is already installed.");
+                                        log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") is already installed.");
                                         continue;
                                     }
                                     else
@@ -715,9 +715,9 @@ Installs Microsoft runtimes.
                                             break;
                                     }
 
-                                    if (Utils.IsInstalled(name.Substring(4), @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\9.0\RED\1033", "version", true, RegistryHive.LocalMachine))
+                                    if (Utils.IsInstalled(version.Substring(4), @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\9.0\RED\1033", "version", true, RegistryHive.LocalMachine))
                                     {
-                                        log.WriteInfo("Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                        log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
                                         continue;
                                     }
                                     else
@@ -741,7 +741,7 @@ Installs Microsoft runtimes.
                                     {
                                         if (Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\WOW6432Node\Microsoft\DevDiv\vc\Servicing\10.0\RED\amd64\1033", "version", true, RegistryHive.LocalMachine))
                                         {
-                                            log.WriteInfo("Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
                                             continue;
                                         }
                                     }
@@ -749,7 +749,7 @@ Installs Microsoft runtimes.
                                     {
                                         if (Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\10.0\RED\x86\1033", "version", true, RegistryHive.LocalMachine))
                                         {
-                                            log.WriteInfo("Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
                                             continue;
                                         }
                                     }
@@ -823,13 +823,13 @@ Installs Microsoft runtimes.
 
                             if (vcVersion != null && Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\" + vcVersion + @"\RuntimeMinimum", "version", true, RegistryHive.LocalMachine))
                             {
-                                log.WriteInfo("Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
                                 continue;
                             }
 
                             try
                             {
-                                log.WriteInfo("Installing Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + "...");
+                                log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + "...");
                                 if (!quietMode)
                                 {
                                     ConsoleSpinAnimation.Start(50);
@@ -841,7 +841,7 @@ Installs Microsoft runtimes.
                                 ConsoleSpinAnimation.Stop();
                             }
                             
-                            log.WriteInfo("Installing Microsoft Visual C++ " + version + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " Complete");
+                            log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " Complete");
                         }
                         else if (ShouldInstall(selections, RuntimeId.all))
                         {
