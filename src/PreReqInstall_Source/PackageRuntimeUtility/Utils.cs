@@ -605,7 +605,7 @@ namespace PackageRuntimeTool
                         subKeyNames = GetRegistrySubKeyNames("SOFTWARE\\WOW6432Node\\dotnet\\Setup\\InstalledVersions\\x86\\sharedfx\\Microsoft.NETCore.App");
                     }
 
-                    var foundLarger = true;
+                    var notInstalled = true;
                     foreach (var subKey in subKeyNames)
                     {
                         try
@@ -613,7 +613,7 @@ namespace PackageRuntimeTool
                             var subVersion = new Version(subKey);
                             if (subVersion >= minVersion)
                             {
-                                foundLarger = false;
+                                notInstalled = false;
                                 if (debug)
                                     Console.Out.WriteLine($"{name} or newer is already installed.");
                                 break;
@@ -624,10 +624,10 @@ namespace PackageRuntimeTool
                         }
                     }
 
-                    needsInstall |= foundLarger;
-                    if (foundLarger & debug)
+                    needsInstall |= notInstalled;
+                    if (notInstalled & debug)
                         Console.Out.WriteLine($"{name} is not installed.");
-                    if (foundLarger && !debug)
+                    if (notInstalled && !debug)
                         return true;
                 }
             }
