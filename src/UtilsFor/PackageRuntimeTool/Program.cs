@@ -998,7 +998,7 @@ Installs Microsoft runtimes.
                         {
                             if (arch == "x64" && ShouldInstall(selections, RuntimeId.webview2x64))
                             {
-                                bool instal = false;
+                                bool needsInstall = false;
 
                                 string RegistryPath1 = @"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
                                 string RegistryPath2 = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
@@ -1008,18 +1008,18 @@ Installs Microsoft runtimes.
 
                                 if (result1.Any(pv => string.Equals(pv, "pv", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    instal = !Utils.IsInstalled(version, RegistryPath1, "pv", true, RegistryHive.LocalMachine);
+                                    needsInstall = !Utils.IsInstalled(version, RegistryPath1, "pv", true, RegistryHive.LocalMachine);
                                 }
                                 else if (result2.Any(pv => string.Equals(pv, "pv", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    instal = !Utils.IsInstalled(version, RegistryPath2, "pv", true, RegistryHive.CurrentUser);
+                                    needsInstall = !Utils.IsInstalled(version, RegistryPath2, "pv", true, RegistryHive.CurrentUser);
                                 }
                                 else
                                 {
-                                    instal = true;
+                                    needsInstall = true;
                                 }
 
-                                if (instal)
+                                if (needsInstall)
                                 {
                                     try
                                     {
@@ -1053,7 +1053,7 @@ Installs Microsoft runtimes.
                         {
                             if (ShouldInstall(selections, RuntimeId.webview2x86) && !(arch == "x64"))
                             {
-                                bool instal = false;
+                                bool needsInstall = false;
 
                                 string RegistryPath = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
 
@@ -1062,18 +1062,18 @@ Installs Microsoft runtimes.
 
                                 if (result1.Any(pv => string.Equals(pv, "pv", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    instal = !Utils.IsInstalled(version, RegistryPath, "pv", true, RegistryHive.LocalMachine);
+                                    needsInstall = !Utils.IsInstalled(version, RegistryPath, "pv", true, RegistryHive.LocalMachine);
                                 }
                                 else if (result2.Any(pv => string.Equals(pv, "pv", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    instal = !Utils.IsInstalled(version, RegistryPath, "pv", true, RegistryHive.CurrentUser);
+                                    needsInstall = !Utils.IsInstalled(version, RegistryPath, "pv", true, RegistryHive.CurrentUser);
                                 }
                                 else
                                 {
-                                    instal = true;
+                                    needsInstall = true;
                                 }
 
-                                if (instal)
+                                if (needsInstall)
                                 {
                                     try
                                     {
