@@ -356,22 +356,21 @@ namespace PackageRuntimeTool
                     var OSName = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName");
                     if (OSName == null)
                         OSName = OsVersion.ToString();
-                    var OSArch = OSName;
                     var OSBuild = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuild");
                     if (OsVersion == OsVersionType.Win10 || OsVersion == OsVersionType.Win2019 || OsVersion == OsVersionType.Win2016)
                     {
                         var winMajor = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber");
                         var winMinor = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber");
-                        var ver21H2 = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId");
+                        var releaseId = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId");
                         var UBR = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "UBR");
-                        if (string.IsNullOrEmpty(ver21H2))
+                        if (string.IsNullOrEmpty(releaseId))
                         {
                             string OSVersionNumber = winMajor + "." + winMinor;
                             return string.Format("{0} {1} Version {2} (Build {3})", is64bit ? "64 bit" : "32 bit",
-                            OSArch, OSVersionNumber, OSBuild);
+                            OSName, OSVersionNumber, OSBuild);
                         }
                         return string.Format("{0} {1} Version {2} (OS Build {3}{4})", is64bit ? "64 bit" : "32 bit",
-                            OSArch, ver21H2, OSBuild, string.IsNullOrEmpty(UBR) ? "" : "." + UBR);
+                            OSName, releaseId, OSBuild, string.IsNullOrEmpty(UBR) ? "" : "." + UBR);
                     }
                     else
                     {
@@ -379,7 +378,7 @@ namespace PackageRuntimeTool
                         var OSSP = winreg.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CSDVersion");
 
                         return string.Format("{0} {1} Version {2} (Build {3}{4})", is64bit ? "64 bit" : "32 bit",
-                            OSArch, OSVersionNumber, OSBuild, string.IsNullOrEmpty(OSSP) ? "" : ": " + OSSP);
+                            OSName, OSVersionNumber, OSBuild, string.IsNullOrEmpty(OSSP) ? "" : ": " + OSSP);
                     }
                 }
             }
