@@ -339,7 +339,7 @@ namespace PackageRuntimeTool
                 get
                 {
                     if (TryGetRegistryKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "InstallationType", out var obj))
-                        return (uint)(obj.Equals("Client") ? 0u : 1u);
+                        return obj.Equals("Client") ? 0u : 1u;
                     return 0u;
                 }
             }
