@@ -717,7 +717,7 @@ Installs Microsoft runtimes.
 
                                     if (Utils.IsInstalled(version.Substring(4), @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\9.0\RED\1033", "version", true, RegistryHive.LocalMachine))
                                     {
-                                        log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                        log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + " or newer is already installed.");
                                         continue;
                                     }
                                     else
@@ -739,17 +739,17 @@ Installs Microsoft runtimes.
 
                                     if (arch == "x64")
                                     {
-                                        if (Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\WOW6432Node\Microsoft\DevDiv\vc\Servicing\10.0\RED\amd64\1033", "version", true, RegistryHive.LocalMachine))
+                                        if (Utils.IsInstalled(version, @"SOFTWARE\WOW6432Node\Microsoft\DevDiv\vc\Servicing\10.0\RED\amd64\1033", "version", true, RegistryHive.LocalMachine))
                                         {
-                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + " or newer is already installed.");
                                             continue;
                                         }
                                     }
                                     else
                                     {
-                                        if (Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\10.0\RED\x86\1033", "version", true, RegistryHive.LocalMachine))
+                                        if (Utils.IsInstalled(version, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\10.0\RED\x86\1033", "version", true, RegistryHive.LocalMachine))
                                         {
-                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                            log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + " or newer is already installed.");
                                             continue;
                                         }
                                     }
@@ -821,15 +821,15 @@ Installs Microsoft runtimes.
                                     break;
                             }
 
-                            if (vcVersion != null && Utils.IsInstalled(cppmatch.Groups[4].Value, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\" + vcVersion + @"\RuntimeMinimum", "version", true, RegistryHive.LocalMachine))
+                            if (vcVersion != null && Utils.IsInstalled(version, @"SOFTWARE\" + wow6432Node + @"Microsoft\DevDiv\vc\Servicing\" + vcVersion + @"\RuntimeMinimum", "version", true, RegistryHive.LocalMachine))
                             {
-                                log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " or newer is already installed.");
+                                log.WriteInfo("Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + " or newer is already installed.");
                                 continue;
                             }
 
                             try
                             {
-                                log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + "...");
+                                log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + "...");
                                 if (!quietMode)
                                 {
                                     ConsoleSpinAnimation.Start(50);
@@ -841,7 +841,7 @@ Installs Microsoft runtimes.
                                 ConsoleSpinAnimation.Stop();
                             }
                             
-                            log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + cppmatch.Groups[4].Value + " Complete");
+                            log.WriteInfo("Installing Microsoft Visual C++ " + year + " Redistributable (" + arch + ") - " + version + " Complete");
                         }
                         else if (ShouldInstall(selections, RuntimeId.all))
                         {
